@@ -17,9 +17,7 @@ namespace GenLib.Periphery.Scale
 		public ScaleBilanciaiD400.FormatOfString StringFormat
 		{
 			// The field initialisers near the bottom of the class make the defaults Mpp, automatic
-			// retrieval on, 500 ms and clear-before-retrieve on. ClearMppBeforeRetrieve is
-			// initialised to true but declares DefaultValue(false), so a default-value check
-			// treats true as a change from the default.
+			// retrieval on, 500 ms and clear-before-retrieve on.
 			get { return m_stringFormat; }
 			set
 			{
@@ -88,7 +86,7 @@ namespace GenLib.Periphery.Scale
 			set { m_retrieveMppDataRepeatedly = value; }
 		}
 
-		[DefaultValue(false)]
+		[DefaultValue(true)]
 		[Description("When in MPP mode, whether to clear the momorized weight data before retrieving new one.")]
 		[Category("MPP")]
 		public bool ClearMppBeforeRetrieve

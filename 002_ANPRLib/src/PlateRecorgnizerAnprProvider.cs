@@ -16,6 +16,10 @@ namespace ANPRLib {
     public class PlateRecorgnizerAnprProvider : AnprProvider {
         private static readonly string LogSource = nameof(PlateRecorgnizerAnprProvider);
         public static string ApiKey = "YOUR_PLATERECOGNIZER_API_KEY";
+        /// <summary>
+        /// Address of the plate-reader service.
+        /// </summary>
+        public static string ApiUrl = "https://api.platerecognizer.com/v1/plate-reader/";
 
         private static readonly int MinimumIntervalSec = 2;
         /// <summary>
@@ -62,7 +66,7 @@ namespace ANPRLib {
             }
             LastCallTimestamp = DateTime.Now;
 
-            const string apiUrl = "https://api.platerecognizer.com/v1/plate-reader/";
+            var apiUrl = ApiUrl;
             var apiKey = ApiKey;
 
             var result = new AnprResult();
