@@ -66,7 +66,10 @@ namespace OpenAlprApi.Api
 			using (HttpClient client = new HttpClient())
 			using (MultipartFormDataContent form = new MultipartFormDataContent())
 			{
-				form.Add(new StreamContent(image), "image", "image.jpg");
+				// A copy, so that disposing the form leaves the caller's stream open.
+				MemoryStream copy = new MemoryStream();
+				image.CopyTo(copy);
+				form.Add(new ByteArrayContent(copy.ToArray()), "image", "image.jpg");
 				AddField(form, "secret_key", secretKey);
 				AddField(form, "country", country);
 				AddField(form, "recognize_vehicle", recognizeVehicle);
