@@ -84,6 +84,14 @@ public class ScaleTests
 			Assert.Equal(D400.MppScaleStatus.WeightNotStable, peer.Next<D400.MppWeightEventArgs>().ScaleStatus);
 			Assert.Equal(D400.MppScaleStatus.WeightNotStable, peer.Next<D400.MppWeightEventArgs>().ScaleStatus);
 		}
+
+		// With the default 500 ms and a scale that does not answer, a request takes 2.5 s; the ticks
+		// meanwhile are skipped, so "MP" follows the first "MC" with no second "MC" between.
+		using (ScalePeer peer = new ScalePeer())
+		{
+			peer.Open(new D400(peer.Provider()) { RetrieveMppDataRepeatedly = true });
+			Assert.Equal("MC\rMP\r", peer.ReadText(6));
+		}
 	}
 
 	[Fact]
@@ -136,7 +144,7 @@ public class ScaleTests
 			scale.Settings.ReadDataInvervalInMs = 100;
 			peer.Open(scale);
 
-			Assert.Equal("RM;1\n\r", peer.ReadText(6));
+			Assert.Equal("RM;1\r\n", peer.ReadText(6));
 			peer.Write("00;10;13.12.26;20:30;17;1;  1534.5;   300.0;  1234.5;kg\r\n");
 			WeightUpdatedEventArgs e = peer.Next<WeightUpdatedEventArgs>();
 			Assert.Equal(1234.5f, e.Weight.Amount);
@@ -144,9 +152,9 @@ public class ScaleTests
 			Assert.True(e.IsMotion);
 
 			// An error code gives no event; the next good reply does.
-			Assert.Equal("RM;1\n\r", peer.ReadText(6));
+			Assert.Equal("RM;1\r\n", peer.ReadText(6));
 			peer.Write("13;00;13.12.26;20:30;18;1;99;0;99;kg\r\n");
-			Assert.Equal("RM;1\n\r", peer.ReadText(6));
+			Assert.Equal("RM;1\r\n", peer.ReadText(6));
 			peer.Write("00;00;13.12.26;20:30;19;1;7;0;7;t\r\n");
 			e = peer.Next<WeightUpdatedEventArgs>();
 			Assert.Equal(7f, e.Weight.Amount);

@@ -240,6 +240,7 @@ namespace GenLib.Periphery.Scale
 		}
 
 		private Timer m_retrieveMppDataTimer;
+		private int m_mppRequestRunning;
 
 		private void StartMppDataTimer()
 		{
@@ -279,7 +280,17 @@ namespace GenLib.Periphery.Scale
 						StopMppDataTimer();
 					}
 
-					RequestMppMemorisedWeight();
+					// A tick that comes while the last request still runs is skipped, so requests
+					// never overlap on the port.
+					if (Interlocked.Exchange(ref m_mppRequestRunning, 1) == 1) return;
+					try
+					{
+						RequestMppMemorisedWeight();
+					}
+					finally
+					{
+						Interlocked.Exchange(ref m_mppRequestRunning, 0);
+					}
 				}
 			}
 		}

@@ -62,8 +62,8 @@ namespace GenLib.Periphery.Scale
 
 		private void ReadDataTimerCallback(object state)
 		{
-			// Builds the command "RM;1" followed by LF CR.
-			string cmdReadNetWeight = string.Join(_separator.ToString(), new[] { "RM", "1" }) + "\n\r";
+			// Builds the command "RM;1" followed by CR LF.
+			string cmdReadNetWeight = string.Join(_separator.ToString(), new[] { "RM", "1" }) + "\r\n";
 			Send(cmdReadNetWeight);
 		}
 
@@ -85,6 +85,11 @@ namespace GenLib.Periphery.Scale
 				failReason = string.Format("Error code is returned: '{0}'", err);
 				return false;
 			}
+			if (tokens.Length < 10)
+			{
+				failReason = string.Format("Data has too few fields ({0})", tokens.Length);
+				return false;
+			}
 
 			index++;
 			// Field 1 is a two-character status; its first character '1' means the weight is in
@@ -96,8 +101,7 @@ namespace GenLib.Periphery.Scale
 				return false;
 			}
 			bool isMotion = statusStr[0] == '1' ? true : false;
-			// Fields 2 to 8 are skipped, so weight is field 9 and unit is field 10; a reply with
-			// fewer fields throws IndexOutOfRangeException.
+			// Fields 2 to 7 are skipped, so weight is field 8 and unit is field 9.
 			index++;
 			index++;
 			index++;

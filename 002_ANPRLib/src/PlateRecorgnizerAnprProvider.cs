@@ -26,6 +26,7 @@ namespace ANPRLib {
         /// This is static, so every instance of this provider shares the two-second limit.
         /// </summary>
         private static DateTime LastCallTimestamp = DateTime.MinValue;
+        private static readonly object LastCallLock = new object();
 
         public string Init()
         {
@@ -61,10 +62,12 @@ namespace ANPRLib {
             // Calls that come too soon are refused rather than delayed. A call exactly 2.0 s after
             // the last is still rejected. The timestamp is set before the request, so a request
             // that fails still counts.
-            if ((DateTime.Now - LastCallTimestamp).TotalSeconds <= MinimumIntervalSec) {
-                return new AnprResult { Error = $"The calls were made too frequently." };
+            lock (LastCallLock) {
+                if ((DateTime.Now - LastCallTimestamp).TotalSeconds <= MinimumIntervalSec) {
+                    return new AnprResult { Error = $"The calls were made too frequently." };
+                }
+                LastCallTimestamp = DateTime.Now;
             }
-            LastCallTimestamp = DateTime.Now;
 
             var apiUrl = ApiUrl;
             var apiKey = ApiKey;
