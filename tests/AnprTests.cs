@@ -96,12 +96,12 @@ public class AnprTests
 	// The provider refuses calls within 2 s of the last one, across all its instances.
 	private static DateTime m_lastPlateRecognizerCall = DateTime.MinValue;
 
-	private static Task<AnprResult> PlateRecognizerCall(Func<Task<AnprResult>> call)
+	private static async Task<AnprResult> PlateRecognizerCall(Func<Task<AnprResult>> call)
 	{
 		TimeSpan wait = m_lastPlateRecognizerCall.AddMilliseconds(2100) - DateTime.Now;
 		if (wait > TimeSpan.Zero) Thread.Sleep(wait);
-		m_lastPlateRecognizerCall = DateTime.Now;
-		return call();
+		try { return await call(); }
+		finally { m_lastPlateRecognizerCall = DateTime.Now; }
 	}
 
 	[Fact]
@@ -137,9 +137,10 @@ public class AnprTests
 			PlateRecorgnizerAnprProvider provider = new PlateRecorgnizerAnprProvider();
 			Assert.Equal("Stream input is not supported.", (await provider.RecognizeAsync(new MemoryStream())).Error);
 
-			AnprResult result = await PlateRecognizerCall(() => provider.RecognizeAsync(Picture()));
-			Assert.Equal("Unable to recognize any number plate.", result.Error);
+			// The second call comes while the first still waits for the service.
+			Task<AnprResult> first = PlateRecognizerCall(() => provider.RecognizeAsync(Picture()));
 			Assert.Equal("The calls were made too frequently.", (await provider.RecognizeAsync(Picture())).Error);
+			Assert.Equal("Unable to recognize any number plate.", (await first).Error);
 		}
 	}
 }

@@ -172,13 +172,6 @@ namespace GenLib.Periphery.Scale
 
 		private void OnTextLineReceived(object sender, string line)
 		{
-			lock (m_replyLock)
-			{
-				m_receivedLineCount++;
-				m_lastReceivedLine = line;
-				Monitor.PulseAll(m_replyLock);
-			}
-
 			string failReason;
 			try
 			{
@@ -190,6 +183,15 @@ namespace GenLib.Periphery.Scale
 			catch (Exception ex)
 			{
 				Logger.Error(Name, string.Format("Error while parsing \"{0}\": {1}", line, ex.Message));
+			}
+
+			// The waiting Send returns only after the line is handled, so an ACK that the parser
+			// sends goes out before the next command.
+			lock (m_replyLock)
+			{
+				m_receivedLineCount++;
+				m_lastReceivedLine = line;
+				Monitor.PulseAll(m_replyLock);
 			}
 		}
 
