@@ -63,7 +63,7 @@ namespace GenLib.Periphery.Scale
 		private void ReadDataTimerCallback(object state)
 		{
 			// Builds the command "RM;1" followed by CR LF.
-			string cmdReadNetWeight = string.Join(_separator.ToString(), new[] { "RM", "1" }) + "\r\n";
+			string cmdReadNetWeight = string.Join(_separator.ToString(), new[] { "RM", "1" }) + new string(LineDelimiter);
 			Send(cmdReadNetWeight);
 		}
 
