@@ -112,24 +112,24 @@ namespace ANPRLib {
                         result.PlateNumber = firstResult["plate"].ToString().ToUpper();
 
                         if (firstResult["score"] != null) {
-                            decimal confidentValue;
-                            decimal.TryParse(firstResult["score"].ToString(), out confidentValue);
+                            decimal confidenceValue;
+                            decimal.TryParse(firstResult["score"].ToString(), out confidenceValue);
                             // The score is a fraction scaled to a percentage, e.g. 0.904 becomes
                             // 90.4. If parsing fails, the value is 0.
-                            result.Confidence = confidentValue * 100;
+                            result.Confidence = confidenceValue * 100;
                         }
 
                         var bounding_box = firstResult["box"];
                         if (bounding_box != null) {
-                            // width and height hold xmin and ymin. With xmin 10, ymin 20, xmax 110
-                            // and ymax 50, the points are (10,20), (10,50), (110,50), (110,20).
-                            var width = (int)bounding_box["xmin"];
-                            var height = (int)bounding_box["ymin"];
+                            // With xmin 10, ymin 20, xmax 110 and ymax 50, the points are
+                            // (10,20), (10,50), (110,50), (110,20).
+                            var xmin = (int)bounding_box["xmin"];
+                            var ymin = (int)bounding_box["ymin"];
 
-                            result.Coordinates.Add(new Point(width, height));
-                            result.Coordinates.Add(new Point(width, (int)bounding_box["ymax"]));
+                            result.Coordinates.Add(new Point(xmin, ymin));
+                            result.Coordinates.Add(new Point(xmin, (int)bounding_box["ymax"]));
                             result.Coordinates.Add(new Point((int)bounding_box["xmax"], (int)bounding_box["ymax"]));
-                            result.Coordinates.Add(new Point((int)bounding_box["xmax"], height));
+                            result.Coordinates.Add(new Point((int)bounding_box["xmax"], ymin));
                         }
 
                         Logger.Info(LogSource, $"Got result: {result}");
