@@ -90,7 +90,7 @@ namespace ANPRLib {
                                 // Points lacking X or Y are skipped, so the list can hold fewer
                                 // points than were returned.
                                 if (coordinate.X.HasValue && coordinate.Y.HasValue) {
-                                    result.Coordinates.Add(new System.Drawing.Point(coordinate.X.Value, coordinate.Y.Value));
+                                    result.Coordinates.Add(new Point(coordinate.X.Value, coordinate.Y.Value));
                                 }
                             }
                         }

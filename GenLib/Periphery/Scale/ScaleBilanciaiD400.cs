@@ -613,7 +613,7 @@ namespace GenLib.Periphery.Scale
 			{
 				Utils.Log.Add("ClearMppBeforeRetrieve is true.", LogSource);
 				ClearMppMemorisedWeight();
-				System.Threading.Thread.Sleep(500);
+				Thread.Sleep(500);
 			}
 
 			Utils.Log.Add("Sending \"MP\\r\"", LogSource);

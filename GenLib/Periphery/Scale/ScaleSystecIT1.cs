@@ -100,7 +100,7 @@ namespace GenLib.Periphery.Scale
 				failReason = string.Format("Invalid Scale status '{0}'", statusStr);
 				return false;
 			}
-			bool isMotion = statusStr[0] == '1' ? true : false;
+			bool isMotion = statusStr[0] == '1';
 			// Fields 2 to 7 are skipped, so weight is field 8 and unit is field 9.
 			index++;
 			index++;

@@ -140,12 +140,12 @@ namespace GenLib.Periphery.Scale
 		private Int16 BitConvertToInt16(byte[] data, int n)
 		{
 			// Big-endian, e.g. bytes 0x00 0x0A give 10.
-			return (Int16)((((Int16)data[n]) << 8) | data[n + 1]);
+			return (Int16)((data[n] << 8) | data[n + 1]);
 		}
 
 		private int BitConvertToInt32(byte[] data, int n)
 		{
-			return (((int)data[n]) << 24) | (((int)data[n + 1]) << 16) | (((int)data[n + 2]) << 8) | data[n + 3];
+			return (data[n] << 24) | (data[n + 1] << 16) | (data[n + 2] << 8) | data[n + 3];
 		}
 
 		/// <summary>
